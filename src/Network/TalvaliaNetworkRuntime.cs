@@ -186,8 +186,6 @@ namespace AlreTix
                     AutoFlush = true
                 };
 
-                _clientWriter.WriteLine("HELLO|" + Escape(_clientName) + "|" + ProtocolVersion);
-
                 _clientThread = new Thread(ClientReadLoop);
                 _clientThread.IsBackground = true;
                 _clientThread.Name = "TalvaliaMP Client Read";
@@ -196,6 +194,7 @@ namespace AlreTix
                 SetStatus("connected to server");
                 SetWorldSync("client ready");
                 SetPlayerList(_clientName + " (you)\nwaiting for player list...");
+                _clientWriter.WriteLine("HELLO|" + Escape(_clientName) + "|" + ProtocolVersion);
                 AddLog("CLIENT connected");
             }
             catch (Exception ex)
