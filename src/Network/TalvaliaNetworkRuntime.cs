@@ -1310,25 +1310,12 @@ namespace AlreTix
         {
             IAsyncResult result = client.BeginConnect(host, port, null, null);
 
-            try
+            if (!result.AsyncWaitHandle.WaitOne(timeoutMs))
             {
-                if (!result.AsyncWaitHandle.WaitOne(timeoutMs))
-                {
-                    throw new TimeoutException("timeout " + timeoutMs + " ms");
-                }
+                throw new TimeoutException("timeout " + timeoutMs + " ms");
+            }
 
-                client.EndConnect(result);
-            }
-            finally
-            {
-                try
-                {
-                    result.AsyncWaitHandle.Close();
-                }
-                catch
-                {
-                }
-            }
+            client.EndConnect(result);
         }
 
         private static string Escape(string value)
