@@ -148,9 +148,9 @@ namespace AlreTix
             }
             catch (Exception ex)
             {
+                Stop();
                 SetStatus("server error: " + ex.Message);
                 AddLog("HOST error: " + ex);
-                Stop();
             }
         }
 
@@ -199,10 +199,10 @@ namespace AlreTix
             }
             catch (Exception ex)
             {
+                Stop();
                 SetStatus("connection error: " + ex.Message);
                 SetWorldSync("offline");
                 AddLog("CLIENT error: " + ex.Message);
-                Stop();
             }
         }
 

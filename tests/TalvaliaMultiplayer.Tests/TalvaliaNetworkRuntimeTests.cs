@@ -109,6 +109,18 @@ namespace AlreTix
         }
 
         [Fact]
+        public void FailedConnectOrHostKeepsItsError()
+        {
+            _client.StartClient("127.0.0.1", _port, "Bob");
+            Assert.StartsWith("connection error:", _client.Status);
+
+            _host.StartHost(_port, "Alice");
+            TalvaliaNetworkRuntime second = new TalvaliaNetworkRuntime(null);
+            second.StartHost(_port, "Carol");
+            Assert.StartsWith("server error:", second.Status);
+        }
+
+        [Fact]
         public void HeartbeatMeasuresPing()
         {
             _host.StartHost(_port, "Alice");
