@@ -15,7 +15,7 @@ namespace AlreTix
 
             for (int i = 0; i < interfaces.Length; i++)
             {
-                if (interfaces[i].OperationalStatus != OperationalStatus.Up || interfaces[i].NetworkInterfaceType == NetworkInterfaceType.Loopback)
+                if (interfaces[i].OperationalStatus != OperationalStatus.Up)
                 {
                     continue;
                 }
