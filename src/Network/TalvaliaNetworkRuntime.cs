@@ -24,7 +24,7 @@ namespace AlreTix
 
         private TcpListener _listener;
         private TcpClient _client;
-        private StreamWriter _clientWriter;
+        private TextWriter _clientWriter;
         private Thread _acceptThread;
         private Thread _clientThread;
         private Thread _heartbeatThread;
@@ -181,10 +181,10 @@ namespace AlreTix
                 _isClient = true;
 
                 NetworkStream stream = _client.GetStream();
-                _clientWriter = new StreamWriter(stream, Encoding.UTF8)
+                _clientWriter = TextWriter.Synchronized(new StreamWriter(stream, Encoding.UTF8)
                 {
                     AutoFlush = true
-                };
+                });
 
                 _clientThread = new Thread(ClientReadLoop);
                 _clientThread.IsBackground = true;
@@ -297,7 +297,7 @@ namespace AlreTix
             {
                 try
                 {
-                    StreamWriter writer = _clientWriter;
+                    TextWriter writer = _clientWriter;
                     if (writer == null)
                     {
                         AddLog("CHAT error: no connection");
@@ -335,7 +335,7 @@ namespace AlreTix
 
             if (IsRunningClient())
             {
-                StreamWriter writer = _clientWriter;
+                TextWriter writer = _clientWriter;
                 if (writer != null)
                 {
                     writer.WriteLine("CLIENT_WORLD|" + Escape(kind) + "|" + Escape(payload) + "|" + hash);
@@ -360,7 +360,7 @@ namespace AlreTix
             {
                 try
                 {
-                    StreamWriter writer = _clientWriter;
+                    TextWriter writer = _clientWriter;
                     if (writer != null)
                     {
                         writer.WriteLine("REQUEST_SAVE|" + Escape(_clientName));
@@ -472,10 +472,10 @@ namespace AlreTix
             {
                 NetworkStream stream = peer.Client.GetStream();
                 StreamReader reader = new StreamReader(stream, Encoding.UTF8);
-                StreamWriter writer = new StreamWriter(stream, Encoding.UTF8)
+                TextWriter writer = TextWriter.Synchronized(new StreamWriter(stream, Encoding.UTF8)
                 {
                     AutoFlush = true
-                };
+                });
 
                 peer.Writer = writer;
 
@@ -612,7 +612,7 @@ namespace AlreTix
                         string seq = p.Length >= 2 ? p[1] : "0";
                         string stamp = p.Length >= 3 ? p[2] : DateTime.UtcNow.Ticks.ToString();
 
-                        StreamWriter writer = _clientWriter;
+                        TextWriter writer = _clientWriter;
                         if (writer != null)
                         {
                             writer.WriteLine("PONG|" + seq + "|" + stamp);
@@ -1439,7 +1439,7 @@ namespace AlreTix
         private sealed class ClientPeer
         {
             public readonly TcpClient Client;
-            public StreamWriter Writer;
+            public TextWriter Writer;
             public Thread Thread;
             public string Name = "client";
             public int LastPingMs = -1;

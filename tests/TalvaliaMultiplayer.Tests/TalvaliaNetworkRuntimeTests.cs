@@ -85,12 +85,18 @@ namespace AlreTix
             _client.RequestOrSendSave();
             WaitFor(() => _client.WorldSyncText == "save error");
 
-            byte[] save = new byte[60000];
+            byte[] save = new byte[3000000];
             new Random(7).NextBytes(save);
             Directory.CreateDirectory(Path.Combine(_root, "Saves"));
             File.WriteAllBytes(Path.Combine(_root, "Saves", "colony.save"), save);
 
+            // Chat goes to the same client while the save's chunks are written.
             _client.RequestOrSendSave();
+            for (int i = 0; i < 2000; i++)
+            {
+                _host.SendChat("Alice", "during save");
+            }
+
             WaitFor(() => _client.WorldSyncText == "save ready");
             string[] received = Directory.GetFiles(Path.Combine(_root, "BepInEx", "plugins", "TalvaliaMultiplayer", "ReceivedSaves"));
             Assert.Single(received);
